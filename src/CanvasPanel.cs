@@ -239,10 +239,9 @@ namespace IxvoNix
 
         private void OnMouseWheel(object sender, MouseEventArgs e)
         {
-            // Each notch scales by ×1.1 or ×0.9. The two are not inverses: zooming in then out
-            // from 1 gives 0.99.
-            float factor = e.Delta > 0 ? 1.1f : 0.9f;
-            ViewZoom = _viewZoom * factor;
+            // Each notch up multiplies by 1.1 and each notch down divides by 1.1, so zooming in
+            // then out returns to the zoom before.
+            ViewZoom = e.Delta > 0 ? _viewZoom * 1.1f : _viewZoom / 1.1f;
         }
 
         protected override void Dispose(bool disposing)
