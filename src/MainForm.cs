@@ -20,7 +20,6 @@ namespace IxvoNix
 
         public MainForm(string imagePath)
         {
-            BackColor = Color.FromArgb(8, 9, 10);
             ClientSize = new Size(900, 700);
             KeyPreview = true;
 
