@@ -189,10 +189,10 @@ namespace IxvoNix
             // This must use the same origin maths as OnPaint, or the sampled pixel will not match
             // the one under the cursor.
             if (clientPt.X < ox || clientPt.Y < oy || clientPt.X >= ox + dw || clientPt.Y >= oy + dh) return false;
-            int px = (int)((clientPt.X - ox) / _viewZoom);
-            int py = (int)((clientPt.Y - oy) / _viewZoom);
-            // The preview may be smaller than CanvasWidth×CanvasHeight, so the pixel is also
-            // checked against the bitmap bounds.
+            // OnPaint stretches the preview over the canvas, so the point is scaled to the bitmap,
+            // which may differ from CanvasWidth×CanvasHeight; the bounds check catches rounding.
+            int px = (int)((clientPt.X - ox) / _viewZoom * _preview.Width / cw);
+            int py = (int)((clientPt.Y - oy) / _viewZoom * _preview.Height / ch);
             if (px < 0 || py < 0 || px >= _preview.Width || py >= _preview.Height) return false;
             color = _preview.GetPixel(px, py);
             return true;
