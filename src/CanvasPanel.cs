@@ -28,9 +28,6 @@ namespace IxvoNix
         {
             DoubleBuffered = true;
             BackColor = Color.FromArgb(8, 9, 10);
-            CanvasWidth = 500;
-            CanvasHeight = 500;
-            _pan = PointF.Empty;
 
             MouseDown += OnMouseDown;
             MouseMove += OnMouseMove;
@@ -82,7 +79,7 @@ namespace IxvoNix
             // The field is set directly, skipping the setter's clamp and its equality check, so
             // ViewChanged always fires here.
             _viewZoom = 1f;
-            _pan = new PointF(0f, 0f);
+            _pan = PointF.Empty;
             Invalidate();
             if (ViewChanged != null) ViewChanged(this, EventArgs.Empty);
         }
